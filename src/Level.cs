@@ -1,0 +1,14 @@
+namespace App.Printing
+{
+    public enum Level
+    {
+        /// <summary>
+        /// Default for uninitialized fields, because default(Level) equals zero.
+        /// </summary>
+        Zero = 0,
+        
+        One = 1,
+        
+        Two = 2,
+    }
+}

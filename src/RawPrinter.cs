@@ -1,0 +1,163 @@
+namespace App.Printing
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Sends a byte array to one printer as a single-page spooler document. Names that
+    /// PrinterDiscovery recognises as ports take a separate path.
+    /// </summary>
+    public static class RawPrinter
+    {
+        // ── Win32 API for raw printing ──
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class DocInfo
+        {
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string DocName;
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string OutputFile;    // output file (not used for printers)
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string DataType;    // data type
+        }
+
+        [DllImport("winspool.Drv", EntryPoint = "OpenPrinterW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPWStr)] string p0, out IntPtr p1, IntPtr p2);
+
+        [DllImport("winspool.Drv", EntryPoint = "ClosePrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool ClosePrinter(IntPtr p0);
+
+        [DllImport("winspool.Drv", EntryPoint = "StartDocPrinterW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool StartDocPrinter(IntPtr p0, Int32 p1, [In, MarshalAs(UnmanagedType.LPStruct)] DocInfo p2);
+
+        [DllImport("winspool.Drv", EntryPoint = "EndDocPrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool EndDocPrinter(IntPtr p0);
+
+        [DllImport("winspool.Drv", EntryPoint = "StartPagePrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool StartPagePrinter(IntPtr p0);
+
+        [DllImport("winspool.Drv", EntryPoint = "EndPagePrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool EndPagePrinter(IntPtr p0);
+
+        [DllImport("winspool.Drv", EntryPoint = "WritePrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool WritePrinter(IntPtr p0, IntPtr p1, Int32 p2, out Int32 p3);
+
+        /// <summary>
+        /// Печатает "сырые" данные на указанный принтер. Никогда не бросает —
+        /// подробный результат возвращает PrintRawDetailed.
+        /// </summary>
+
+        public static bool PrintRaw(string e, byte[] f)
+        {
+            // Only Level.Zero counts as success. A partial write (Level.Two) returns false.
+            return PrintRawDetailed(e, f) == Level.Zero;
+        }
+
+        public static Level PrintRawDetailed(string e, byte[] f)
+        {
+            // Null or empty data is rejected before any printer is opened, so no empty job reaches
+            // the spooler.
+            if (f == null || f.Length == 0)
+            {
+                return Level.One;
+            }
+
+            // Сетевые принтеры печатаются отдельным путём.
+            if (PrinterDiscovery.IsPrinterPortName(e))
+            {
+                return PrinterDiscovery.PrintRawData(e, f);
+            }
+
+            // Stays One for every failure before the write loop starts.
+            Level result = Level.One;
+            IntPtr hPrinter = IntPtr.Zero;
+            DocInfo di = new DocInfo { DocName = Resources.StringTable.GetString334(), DataType = Resources.StringTable.GetString335() };
+
+            try
+            {
+                if (!OpenPrinter(e, out hPrinter, IntPtr.Zero))
+                {
+                    FileLogger.AppendLog(Resources.StringTable.GetString341() + e + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
+                }
+                else
+                {
+                    // Level 1 tells the spooler that the DocInfo layout holds the document name,
+                    // output file and data type.
+                    if (!StartDocPrinter(hPrinter, 1, di))
+                    {
+                        FileLogger.AppendLog(Resources.StringTable.GetString340() + e + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
+                    }
+                    else
+                    {
+                        if (!StartPagePrinter(hPrinter))
+                        {
+                            FileLogger.AppendLog(Resources.StringTable.GetString338() + e + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
+                        }
+                        else
+                        {
+                            Int32 totalBytes = f.Length;
+
+                            // The data passes through one unmanaged buffer of at most 8192 bytes.
+                            // For example, 20000 bytes are sent as 8192, 8192 and 3616.
+                            Int32 maxChunk = 8192;
+                            // Min keeps the buffer no larger than the data for short jobs.
+                            IntPtr BdPtr = Marshal.AllocCoTaskMem(Math.Min(maxChunk, totalBytes));
+
+                            try
+                            {
+                                // Set before writing, so an exception thrown from here on is
+                                // turned into Two by the catch below.
+                                result = Level.Zero;
+                                Int32 offset = 0;
+                                while (offset < totalBytes)
+                                {
+                                    Int32 chunk = Math.Min(maxChunk, totalBytes - offset);
+                                    Marshal.Copy(f, offset, BdPtr, chunk);
+
+                                    Int32 written = 0;
+                                    // A write of zero bytes counts as a failure. Without this
+                                    // check the loop would repeat the same offset forever.
+                                    if (!WritePrinter(hPrinter, BdPtr, chunk, out written) || written <= 0)
+                                    {
+                                        FileLogger.AppendLog(Resources.StringTable.GetString336() + offset + Resources.StringTable.GetString225() + totalBytes + Resources.StringTable.GetString337() + Marshal.GetLastWin32Error());
+                                        // One means nothing reached the printer. Two means part of
+                                        // the job was already spooled.
+                                        result = offset == 0 ? Level.One : Level.Two;
+                                        break;
+                                    }
+                                    // Advances only by the bytes actually accepted, so after a
+                                    // short write the next pass resends the rest of that chunk.
+                                    offset += written;
+                                }
+                            }
+                            finally
+                            {
+                                // Freed even when Marshal.Copy or WritePrinter throws.
+                                Marshal.FreeCoTaskMem(BdPtr);
+                            }
+
+                            // Reached after both a finished and a broken loop, so a started page
+                            // is ended even after a failed write.
+                            EndPagePrinter(hPrinter);
+                        }
+
+                        // ВАЖНО: EndPagePrinter/EndDocPrinter вызываются ДО ClosePrinter
+                        EndDocPrinter(hPrinter);
+                    }
+
+                    // Reached only after a successful OpenPrinter.
+                    ClosePrinter(hPrinter);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Logged and swallowed, so callers get a Level instead of an exception.
+                FileLogger.AppendException(Resources.StringTable.GetString342(), ex);
+                // One stays One; only a failure after writing began becomes Two.
+                if (result == Level.Zero) result = Level.Two;
+            }
+
+            return result;
+        }
+    }
+}
