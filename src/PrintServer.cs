@@ -445,7 +445,7 @@ namespace App.Printing
                         return;
                     }
 
-                    if (PrinterDiscovery.IsPrinterPortName(printerName) && PrinterDiscovery.IsPrinterOnline(printerName))
+                    if (PrinterDiscovery.IsPrinterPortName(printerName) && !PrinterDiscovery.IsPrinterOnline(printerName))
                     {
                         RespondPrinterUnavailable(res, printerName);
                         return;
@@ -516,7 +516,7 @@ namespace App.Printing
                     // Invalid base64 throws FormatException here, and the outer catch answers it
                     // with 500.
                     var rawData = System.Convert.FromBase64String(rawBase64);
-                    if (PrinterDiscovery.IsPrinterPortName(printerName) && rawData.Length > 0 && rawData[0] == 27 && PrinterDiscovery.IsPrinterOnline(printerName))
+                    if (PrinterDiscovery.IsPrinterPortName(printerName) && rawData.Length > 0 && rawData[0] == 27 && !PrinterDiscovery.IsPrinterOnline(printerName))
                     {
                         RespondPrinterUnavailable(res, printerName);
                         return;
