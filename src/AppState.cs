@@ -17,6 +17,7 @@ namespace App.Printing
 
         private const int PRINTER_ENUM_LOCAL = 0x2;
         private const int PRINTER_ENUM_CONNECTIONS = 0x4;
+        private const int EnumFlags = PRINTER_ENUM_LOCAL | PRINTER_ENUM_CONNECTIONS;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct PrinterInfo4
@@ -38,7 +39,7 @@ namespace App.Printing
         {
             var printers = new List<string>();
             // The first call only asks for the buffer size.
-            EnumPrinters(PRINTER_ENUM_LOCAL | PRINTER_ENUM_CONNECTIONS, null, 4, IntPtr.Zero, 0, out int needed, out int returned);
+            EnumPrinters(EnumFlags, null, 4, IntPtr.Zero, 0, out int needed, out int returned);
             if (needed <= 0)
             {
                 return printers;
@@ -46,7 +47,7 @@ namespace App.Printing
             IntPtr buffer = Marshal.AllocHGlobal(needed);
             try
             {
-                if (!EnumPrinters(PRINTER_ENUM_LOCAL | PRINTER_ENUM_CONNECTIONS, null, 4, buffer, needed, out needed, out returned))
+                if (!EnumPrinters(EnumFlags, null, 4, buffer, needed, out needed, out returned))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }

@@ -59,7 +59,8 @@ namespace PdfiumViewer
         {
             this.document = document;
             var sizes = new List<SizeF>();
-            for (int i = 0; i < FPDF_GetPageCount(document); i++)
+            int pageCount = FPDF_GetPageCount(document);
+            for (int i = 0; i < pageCount; i++)
             {
                 FPDF_GetPageSizeByIndex(document, i, out double width, out double height);
                 sizes.Add(new SizeF((float)width, (float)height));
