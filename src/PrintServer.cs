@@ -730,7 +730,8 @@ namespace App.Printing
                 if (!System.IO.Directory.Exists(folder))
                     System.IO.Directory.CreateDirectory(folder);
                 // A new Guid in the file name keeps concurrent jobs from overwriting each other's
-                // temp file. The finally block deletes the file on every exit path.
+                // temp file. The finally block deletes the file on every exit path, and the
+                // render thread deletes it when it ends.
                 tempPath = System.IO.Path.Combine(folder, Resources.StringTable.GetString318() + System.Guid.NewGuid().ToString(Resources.StringTable.GetString135()) + Resources.StringTable.GetString319());
                 System.IO.File.WriteAllBytes(tempPath, pdfBytes);
 
@@ -900,6 +901,12 @@ namespace App.Printing
                     {
                         FileLogger.AppendException(Resources.StringTable.GetString522(), ex);
                         renderError = Resources.StringTable.GetString523() + ex.Message;
+                    }
+                    finally
+                    {
+                        // The caller may have stopped waiting, so the thread deletes the temp
+                        // file itself once the PDF is closed.
+                        try { if (System.IO.File.Exists(tempPath)) System.IO.File.Delete(tempPath); } catch { }
                     }
                 });
                 renderThread.SetApartmentState(System.Threading.ApartmentState.STA);
