@@ -31,11 +31,11 @@ namespace App.Printing
         /// <summary>
         /// Swallows all errors, so a logging problem cannot break printing.
         /// </summary>
-        public static void AppendLog(string e)
+        public static void AppendLog(string message)
         {
             try
             {
-                string line = string.Format(Resources.StringTable.GetString345(), DateTime.Now, e);
+                string line = string.Format(Resources.StringTable.GetString345(), DateTime.Now, message);
                 if (string.IsNullOrEmpty(logPath)) return;
                 lock (SyncRoot)
                 {
@@ -60,20 +60,20 @@ namespace App.Printing
         /// Logs the outer message and stack trace, followed by each inner exception's type, message
         /// and stack trace from the outermost inward. A null exception logs only the caption.
         /// </summary>
-        public static void AppendException(string e, Exception f)
+        public static void AppendException(string message, Exception exception)
         {
-            if (f != null)
+            if (exception != null)
             {
-                string str = Resources.StringTable.GetString136();
-                for (Exception exception = f.InnerException; exception != null; exception = exception.InnerException)
+                string innerDetails = Resources.StringTable.GetString136();
+                for (Exception inner = exception.InnerException; inner != null; inner = inner.InnerException)
                 {
-                    str = str + Resources.StringTable.GetString346() + exception.GetType().FullName + Resources.StringTable.GetString347() + exception.Message + Resources.StringTable.GetString211() + exception.StackTrace;
+                    innerDetails = innerDetails + Resources.StringTable.GetString346() + inner.GetType().FullName + Resources.StringTable.GetString347() + inner.Message + Resources.StringTable.GetString211() + inner.StackTrace;
                 }
-                AppendLog(string.Format(Resources.StringTable.GetString348(), e, f.Message, str, f.StackTrace));
+                AppendLog(string.Format(Resources.StringTable.GetString348(), message, exception.Message, innerDetails, exception.StackTrace));
             }
             else
             {
-                AppendLog(string.Format(Resources.StringTable.GetString349(), e));
+                AppendLog(string.Format(Resources.StringTable.GetString349(), message));
             }
         }
     }

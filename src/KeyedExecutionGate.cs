@@ -28,27 +28,27 @@ namespace App.Printing
         /// Names with the GetString214 prefix are reduced to their regex match under a fixed
         /// prefix, so names yielding the same match share one queue. Other names are only trimmed.
         /// </summary>
-        private static string NormalizeKey(string e)
+        private static string NormalizeKey(string printerName)
         {
-            if (e.StartsWith(Resources.StringTable.GetString214(), StringComparison.Ordinal))
+            if (printerName.StartsWith(Resources.StringTable.GetString214(), StringComparison.Ordinal))
             {
-                var m = System.Text.RegularExpressions.Regex.Match(e, Resources.StringTable.GetString350());
+                var m = System.Text.RegularExpressions.Regex.Match(printerName, Resources.StringTable.GetString350());
                 if (m.Success) return Resources.StringTable.GetString351() + m.Value;
             }
-            return e.Trim();
+            return printerName.Trim();
         }
 
         /// <summary>
-        /// Выполняет <paramref name="f"/> в порядке очереди для принтера <paramref name="e"/>:
+        /// Выполняет <paramref name="job"/> в порядке очереди для принтера <paramref name="printerName"/>:
         /// второй запрос не запускается, пока первый не отработал до конца.
         /// </summary>
-        public static T RunSerializedByKey<T>(string e, Func<T> f)
+        public static T RunSerializedByKey<T>(string printerName, Func<T> job)
         {
             KeyGateState bucket;
             lock (States)
             {
                 // A null name is replaced first, so NormalizeKey never sees null.
-                var key = NormalizeKey(e ?? Resources.StringTable.GetString136());
+                var key = NormalizeKey(printerName ?? Resources.StringTable.GetString136());
                 if (!States.TryGetValue(key, out bucket))
                 {
                     bucket = new KeyGateState();
@@ -65,10 +65,10 @@ namespace App.Printing
                 while (bucket.CurrentTurn != ticket) Monitor.Wait(bucket);
             }
 
-            try { return f(); }
+            try { return job(); }
             finally
             {
-                // The turn advances in finally, so a throwing f still releases the next caller.
+                // The turn advances in finally, so a throwing job still releases the next caller.
                 // PulseAll wakes every waiter because only the one whose ticket matches may
                 // proceed.
                 lock (bucket) { bucket.CurrentTurn++; Monitor.PulseAll(bucket); }
