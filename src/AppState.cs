@@ -30,7 +30,7 @@ namespace App.Printing
         }
 
         [DllImport("winspool.Drv", EntryPoint = "EnumPrintersW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern bool EnumPrinters(Int32 p0, [MarshalAs(UnmanagedType.LPWStr)] string p1, Int32 p2, IntPtr p3, Int32 p4, out Int32 p5, out Int32 p6);
+        private static extern bool EnumPrinters(Int32 flags, [MarshalAs(UnmanagedType.LPWStr)] string name, Int32 level, IntPtr printerEnum, Int32 bufferSize, out Int32 needed, out Int32 returned);
 
         /// <summary>
         /// The names of the printers installed on this computer, as the spooler lists them.

@@ -22,50 +22,50 @@ namespace App.Printing
         }
 
         [DllImport("winspool.Drv", EntryPoint = "OpenPrinterW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPWStr)] string p0, out IntPtr p1, IntPtr p2);
+        private static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPWStr)] string printerName, out IntPtr printer, IntPtr defaults);
 
         [DllImport("winspool.Drv", EntryPoint = "ClosePrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern bool ClosePrinter(IntPtr p0);
+        private static extern bool ClosePrinter(IntPtr printer);
 
         [DllImport("winspool.Drv", EntryPoint = "StartDocPrinterW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern bool StartDocPrinter(IntPtr p0, Int32 p1, [In, MarshalAs(UnmanagedType.LPStruct)] DocInfo p2);
+        private static extern bool StartDocPrinter(IntPtr printer, Int32 level, [In, MarshalAs(UnmanagedType.LPStruct)] DocInfo docInfo);
 
         [DllImport("winspool.Drv", EntryPoint = "EndDocPrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern bool EndDocPrinter(IntPtr p0);
+        private static extern bool EndDocPrinter(IntPtr printer);
 
         [DllImport("winspool.Drv", EntryPoint = "StartPagePrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern bool StartPagePrinter(IntPtr p0);
+        private static extern bool StartPagePrinter(IntPtr printer);
 
         [DllImport("winspool.Drv", EntryPoint = "EndPagePrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern bool EndPagePrinter(IntPtr p0);
+        private static extern bool EndPagePrinter(IntPtr printer);
 
         [DllImport("winspool.Drv", EntryPoint = "WritePrinter", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern bool WritePrinter(IntPtr p0, IntPtr p1, Int32 p2, out Int32 p3);
+        private static extern bool WritePrinter(IntPtr printer, IntPtr bytes, Int32 count, out Int32 written);
 
         /// <summary>
         /// Печатает "сырые" данные на указанный принтер. Никогда не бросает —
         /// подробный результат возвращает PrintRawDetailed.
         /// </summary>
 
-        public static bool PrintRaw(string e, byte[] f)
+        public static bool PrintRaw(string printerName, byte[] data)
         {
             // Only Level.Zero counts as success. A partial write (Level.Two) returns false.
-            return PrintRawDetailed(e, f) == Level.Zero;
+            return PrintRawDetailed(printerName, data) == Level.Zero;
         }
 
-        public static Level PrintRawDetailed(string e, byte[] f)
+        public static Level PrintRawDetailed(string printerName, byte[] data)
         {
             // Null or empty data is rejected before any printer is opened, so no empty job reaches
             // the spooler.
-            if (f == null || f.Length == 0)
+            if (data == null || data.Length == 0)
             {
                 return Level.One;
             }
 
             // Сетевые принтеры печатаются отдельным путём.
-            if (PrinterDiscovery.IsPrinterPortName(e))
+            if (PrinterDiscovery.IsPrinterPortName(printerName))
             {
-                return PrinterDiscovery.PrintRawData(e, f);
+                return PrinterDiscovery.PrintRawData(printerName, data);
             }
 
             // Stays One for every failure before the write loop starts.
@@ -75,9 +75,9 @@ namespace App.Printing
 
             try
             {
-                if (!OpenPrinter(e, out hPrinter, IntPtr.Zero))
+                if (!OpenPrinter(printerName, out hPrinter, IntPtr.Zero))
                 {
-                    FileLogger.AppendLog(Resources.StringTable.GetString341() + e + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
+                    FileLogger.AppendLog(Resources.StringTable.GetString341() + printerName + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
                 }
                 else
                 {
@@ -85,23 +85,23 @@ namespace App.Printing
                     // output file and data type.
                     if (!StartDocPrinter(hPrinter, 1, di))
                     {
-                        FileLogger.AppendLog(Resources.StringTable.GetString340() + e + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
+                        FileLogger.AppendLog(Resources.StringTable.GetString340() + printerName + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
                     }
                     else
                     {
                         if (!StartPagePrinter(hPrinter))
                         {
-                            FileLogger.AppendLog(Resources.StringTable.GetString338() + e + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
+                            FileLogger.AppendLog(Resources.StringTable.GetString338() + printerName + Resources.StringTable.GetString339() + Marshal.GetLastWin32Error());
                         }
                         else
                         {
-                            Int32 totalBytes = f.Length;
+                            Int32 totalBytes = data.Length;
 
                             // The data passes through one unmanaged buffer of at most 8192 bytes.
                             // For example, 20000 bytes are sent as 8192, 8192 and 3616.
                             Int32 maxChunk = 8192;
                             // Min keeps the buffer no larger than the data for short jobs.
-                            IntPtr BdPtr = Marshal.AllocCoTaskMem(Math.Min(maxChunk, totalBytes));
+                            IntPtr buffer = Marshal.AllocCoTaskMem(Math.Min(maxChunk, totalBytes));
 
                             try
                             {
@@ -112,12 +112,12 @@ namespace App.Printing
                                 while (offset < totalBytes)
                                 {
                                     Int32 chunk = Math.Min(maxChunk, totalBytes - offset);
-                                    Marshal.Copy(f, offset, BdPtr, chunk);
+                                    Marshal.Copy(data, offset, buffer, chunk);
 
                                     Int32 written = 0;
                                     // A write of zero bytes counts as a failure. Without this
                                     // check the loop would repeat the same offset forever.
-                                    if (!WritePrinter(hPrinter, BdPtr, chunk, out written) || written <= 0)
+                                    if (!WritePrinter(hPrinter, buffer, chunk, out written) || written <= 0)
                                     {
                                         FileLogger.AppendLog(Resources.StringTable.GetString336() + offset + Resources.StringTable.GetString225() + totalBytes + Resources.StringTable.GetString337() + Marshal.GetLastWin32Error());
                                         // One means nothing reached the printer. Two means part of
@@ -133,7 +133,7 @@ namespace App.Printing
                             finally
                             {
                                 // Freed even when Marshal.Copy or WritePrinter throws.
-                                Marshal.FreeCoTaskMem(BdPtr);
+                                Marshal.FreeCoTaskMem(buffer);
                             }
 
                             // Reached after both a finished and a broken loop, so a started page
