@@ -454,14 +454,7 @@ namespace App.Printing
                     // Both flags change only inside the gated call. If PrintPdf is never reached
                     // they stay at rendered false and retryable true.
                     bool rendered = false, retryable = true;
-                    var error = KeyedExecutionGate.RunSerializedByKey(printerName, () =>
-                    {
-                        bool r, t;
-                        var result = PrintPdf(printerName, document, cutPaper, openDrawer, out r, out t);
-                        rendered = r;
-                        retryable = t;
-                        return result;
-                    });
+                    var error = KeyedExecutionGate.RunSerializedByKey(printerName, () => PrintPdf(printerName, document, cutPaper, openDrawer, out rendered, out retryable));
                     if (error == null)
                     {
                         WriteJson(res, 200, new Dictionary<string, object>
@@ -601,7 +594,7 @@ namespace App.Printing
                     bool secure = parameters.ContainsKey(Resources.StringTable.GetString301()) && System.Convert.ToBoolean(parameters[Resources.StringTable.GetString301()]);
                     bool configured = PrinterDiscovery.SendNetworkConfig(getParameter(Resources.StringTable.GetString304()), getParameter(Resources.StringTable.GetString296()), getParameter(Resources.StringTable.GetString305()), getParameter(Resources.StringTable.GetString299()), getParameter(Resources.StringTable.GetString300()), secure);
                     WriteJson(res, configured ? 200 : 500, configured
-                        ? (object)new Dictionary<string, object>
+                        ? new Dictionary<string, object>
                         {
                             { Resources.StringTable.GetString277(), true }
                         }
@@ -930,17 +923,17 @@ namespace App.Printing
                 var level = RawPrinter.PrintRawDetailed(printerName, output);
                 retryable = level == Level.One;
                 var printed = level == Level.Zero;
-                var sHistOpts = Resources.StringTable.GetString322() + linesPrinted
+                var stats = Resources.StringTable.GetString322() + linesPrinted
                                           + Resources.StringTable.GetString323() + output.Length
                                           + Resources.StringTable.GetString324() + renderMs
                                           + Resources.StringTable.GetString325() + stopwatch.ElapsedMilliseconds
                                           + Resources.StringTable.GetString326();
                 if (printed)
                 {
-                    FileLogger.AppendLog(Resources.StringTable.GetString330() + printerName + sHistOpts);
+                    FileLogger.AppendLog(Resources.StringTable.GetString330() + printerName + stats);
                     return null;
                 }
-                FileLogger.AppendLog(Resources.StringTable.GetString327() + printerName + sHistOpts);
+                FileLogger.AppendLog(Resources.StringTable.GetString327() + printerName + stats);
                 return Resources.StringTable.GetString328() + printerName + Resources.StringTable.GetString329();
             }
             catch (System.Exception ex)
